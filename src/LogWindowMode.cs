@@ -1,0 +1,10 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace LorreMex
+{
+    /// <summary>
+    /// Anything not Tabs or Split is opened as individual windows.
+    /// </summary>
+    public enum LogWindowMode { Individual, Tabs, Split }
+}
