@@ -1068,7 +1068,7 @@ public sealed class MainWindow : Window
         // 상태 표시 — 어떤 경로로 허용 중인지
         var parts = new List<string>();
         if (_remoteServer.IsRunning)
-            parts.Add("Active " + (s.RemoteServerMode == ControllerMode.Ssh ? "SSH" : "지정 포트") + " " + s.RemoteServerPort);
+            parts.Add("Active " + (s.RemoteServerMode == RemoteMode.Ssh ? "SSH" : "지정 포트") + " " + s.RemoteServerPort);
         if (wantPassive) parts.Add("Passive " + s.PassiveManagers.Count + "곳");
         if (s.RemoteServerEnabled && s.RemoteAllowView)
             parts.Add(s.RemoteAllowControl ? "화면 보기·제어 허용" : "화면 보기 허용");
