@@ -1,0 +1,350 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
+namespace LorreMex.Remote;
+
+/// <summary>
+/// 대상 PC 쪽(원격 접속 허용). 관리 PC가 접속해 오면(Active 수신) 또는 이 PC가 관리 PC에 먼저 접속해 두면
+/// (Passive 접속) 같은 세션을 돌린다: hello 의 비밀번호 확인, 서비스 목록 보내기, Start/Stop, 상세 정보, 원격 로그.
+/// 원격에서는 이 PC에 등록된 서비스만 다룬다.
+/// </summary>
+public sealed class RemoteServer : IDisposable
+{
+    private static readonly TimeSpan OpTimeout = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan StatusEvery = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
+
+    private readonly Func<IReadOnlyList<ServiceEntry>> _services;
+    private readonly Action<string, LogLevel> _log;
+    private readonly Action _refresh;
+    private readonly Func<ScreenPolicy> _policy;
+    private readonly Func<string, bool, Task<bool>> _approve;
+    private volatile string _hash = "", _salt = "";
+    private RemoteListener? _listener;
+    private CancellationTokenSource? _passive;
+
+    public RemoteServer(Func<IReadOnlyList<ServiceEntry>> services, Action<string, LogLevel> log, Action refresh,
+        Func<ScreenPolicy> policy, Func<string, bool, Task<bool>> approve)
+    {
+        _services = services; _log = log; _refresh = refresh; _policy = policy; _approve = approve;
+    }
+
+    /// <summary>Active 수신 중인지.</summary>
+    public bool IsRunning => _listener != null;
+
+    public void UpdatePassword(string hash, string salt)
+    {
+        _hash = hash ?? "";
+        _salt = salt ?? "";
+    }
+
+    /// <summary>Active 수신을 시작한다. 포트를 열 수 없으면 로그만 남기고 IsRunning 은 false.</summary>
+    public void Start(RemoteMode mode, int port, string hash, string salt)
+    {
+        StopListener();
+        UpdatePassword(hash, salt);
+        try
+        {
+            _listener = RemoteListener.Start(mode, port, CheckSshAsync, (conn, peer, ct) => ServeAsync(conn, peer, ct));
+            _listener.Failed += msg => _log("원격 접속 수신 중단: " + msg, LogLevel.Error);
+            _log($"원격 접속 수신 시작: {(mode == RemoteMode.Ssh ? "SSH" : "지정 포트(TLS)")} {port}", LogLevel.Success);
+        }
+        catch (Exception ex)
+        {
+            string msg = ex is SocketException { SocketErrorCode: SocketError.AddressAlreadyInUse }
+                ? $"포트 {port}를 다른 프로그램이 사용 중입니다."
+                : ex.Message;
+            _log($"원격 접속 수신 시작 실패 (포트 {port}): {msg}", LogLevel.Error);
+        }
+    }
+
+    public void Stop()
+    {
+        if (StopListener()) _log("원격 접속 수신 중지", LogLevel.Info);
+    }
+
+    private bool StopListener()
+    {
+        var l = Interlocked.Exchange(ref _listener, null);
+        l?.Dispose();
+        return l != null;
+    }
+
+    // Active SSH: 사용자 'jjsm' + 접속 비밀번호
+    private Task<bool> CheckSshAsync(string user, string password)
+        => Task.Run(() => user == RemoteListener.ActiveUser && RemoteSecurity.Verify(password, _hash, _salt));
+
+    /// <summary>Passive 접속: 관리 PC마다 접속해 announce 하고 세션을 돌린다. 끊기면 몇 초 뒤 다시 접속한다.</summary>
+    public void StartPassive(List<PassiveManager> managers)
+    {
+        StopPassive();
+        var cts = new CancellationTokenSource();
+        _passive = cts;
+        foreach (var m in managers)
+            _ = PassiveLoopAsync(m.Clone(), cts.Token);
+    }
+
+    public void StopPassive()
+    {
+        _passive?.Cancel();
+        _passive = null;
+    }
+
+    private async Task PassiveLoopAsync(PassiveManager m, CancellationToken ct)
+    {
+        string lastError = "";
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                JsonLineConnection conn;
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    timeout.CancelAfter(TimeSpan.FromSeconds(10));
+                    conn = await RemoteListener.DialAsync(m.Mode, m.Address, m.Port, RemoteListener.PassiveUser,
+                        m.AccessCode, timeout.Token).ConfigureAwait(false);
+                    await conn.SendAsync(new JsonObject
+                    {
+                        ["op"] = "announce", ["code"] = m.AccessCode, ["hostname"] = Environment.MachineName,
+                    }, timeout.Token).ConfigureAwait(false);
+                }
+                lastError = "";
+                await ServeAsync(conn, $"{m.Address}:{m.Port}", ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                // 같은 실패는 한 번만 남긴다
+                var msg = RemoteClient.Friendly(ex);
+                if (msg != lastError) _log($"Passive 접속 실패 ({m.Address}:{m.Port}): {msg}", LogLevel.Warning);
+                lastError = msg;
+            }
+            catch { }
+            try { await Task.Delay(RetryDelay, ct).ConfigureAwait(false); }
+            catch { return; }
+        }
+    }
+
+    private async Task ServeAsync(JsonLineConnection conn, string peer, CancellationToken ct)
+    {
+        using var session = new Session(this, conn, peer);
+        await session.RunAsync(ct).ConfigureAwait(false);
+    }
+
+    public void Dispose()
+    {
+        StopListener();
+        StopPassive();
+    }
+
+    /// <summary>관리 PC 하나와의 세션.</summary>
+    private sealed class Session : IDisposable
+    {
+        private readonly RemoteServer _s;
+        private readonly JsonLineConnection _conn;
+        private readonly string _peer;
+        private readonly CancellationTokenSource _cts = new();
+        private readonly ConcurrentDictionary<int, LogTailer> _tailers = new();
+        private readonly SemaphoreSlim _pushLock = new(1, 1);
+        private string _lastList = "";
+        private string _who = "";
+        private int _nextStream;
+
+        public Session(RemoteServer s, JsonLineConnection conn, string peer)
+        {
+            _s = s; _conn = conn; _peer = peer;
+        }
+
+        public async Task RunAsync(CancellationToken ct)
+        {
+            using var link = ct.Register(_cts.Cancel);
+            JsonObject? hello;
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token))
+            {
+                timeout.CancelAfter(TimeSpan.FromSeconds(15));
+                hello = await _conn.ReadAsync(timeout.Token).ConfigureAwait(false);
+            }
+            if (hello == null || Json.Str(hello, "op") != "hello") return;
+            if (!RemoteSecurity.Verify(Json.Str(hello, "password"), _s._hash, _s._salt))
+            {
+                _s._log($"원격 접속 거부: 비밀번호가 맞지 않습니다 ({_peer})", LogLevel.Warning);
+                await _conn.SendAsync(new JsonObject { ["op"] = "hello", ["ok"] = false, ["error"] = "비밀번호가 맞지 않습니다." },
+                    _cts.Token).ConfigureAwait(false);
+                return;
+            }
+            _who = Json.Str(hello, "hostname");
+            var policy = _s._policy();
+            await _conn.SendAsync(new JsonObject
+            {
+                ["op"] = "hello", ["ok"] = true, ["hostname"] = Environment.MachineName,
+                ["allowView"] = policy.AllowView, ["allowControl"] = policy.AllowControl,
+            }, _cts.Token).ConfigureAwait(false);
+            _s._log($"[원격] {_who} 접속 ({_peer})", LogLevel.Notice);
+            try
+            {
+                _ = PushLoopAsync();
+                while (await _conn.ReadAsync(_cts.Token).ConfigureAwait(false) is { } msg)
+                    _ = Task.Run(() => HandleAsync(msg));
+            }
+            catch { }   // 연결이 끊기면 세션이 끝난다
+            finally
+            {
+                _s._log($"[원격] {_who} 연결 끊김", LogLevel.Info);
+            }
+        }
+
+        // 서비스 목록과 상태를 2초마다 보고, 달라졌을 때만 보낸다
+        private async Task PushLoopAsync()
+        {
+            try
+            {
+                while (!_cts.IsCancellationRequested)
+                {
+                    await PushServicesAsync().ConfigureAwait(false);
+                    await Task.Delay(StatusEvery, _cts.Token).ConfigureAwait(false);
+                }
+            }
+            catch { }
+        }
+
+        private async Task PushServicesAsync()
+        {
+            await _pushLock.WaitAsync(_cts.Token).ConfigureAwait(false);
+            try
+            {
+                var list = new JsonArray();
+                foreach (var e in _s._services())
+                {
+                    list.Add(new JsonObject
+                    {
+                        ["serviceName"] = e.ServiceName, ["displayName"] = e.DisplayName,
+                        ["logPath"] = e.LogPath, ["logIsFolder"] = e.LogIsFolder,
+                        ["status"] = (int?)ServiceOps.GetStatus(e.ServiceName),
+                    });
+                }
+                var msg = new JsonObject { ["op"] = "services", ["list"] = list };
+                var text = msg.ToJsonString();
+                if (text == _lastList) return;
+                await _conn.SendAsync(msg, _cts.Token).ConfigureAwait(false);
+                _lastList = text;
+            }
+            finally { _pushLock.Release(); }
+        }
+
+        private ServiceEntry Find(string name)
+            => _s._services().FirstOrDefault(e => string.Equals(e.ServiceName, name, StringComparison.OrdinalIgnoreCase))
+               ?? throw new RemoteException("대상 PC의 목록에 없는 서비스입니다: " + name);
+
+        private async Task HandleAsync(JsonObject msg)
+        {
+            string op = Json.Str(msg, "op");
+            var reply = new JsonObject { ["id"] = Json.Int(msg, "id") };
+            LogTailer? startAfterReply = null;
+            try
+            {
+                switch (op)
+                {
+                    case "start":
+                    case "stop":
+                        await StartStopAsync(Find(Json.Str(msg, "service")), op == "start", reply).ConfigureAwait(false);
+                        break;
+                    case "details":
+                        var lines = ServiceOps.GetDetails(Find(Json.Str(msg, "service")).ServiceName);
+                        reply["lines"] = new JsonArray(lines.Select(l => (JsonNode?)l).ToArray());
+                        break;
+                    case "logOpen":
+                        startAfterReply = OpenLog(msg, reply);
+                        break;
+                    case "logClose":
+                        if (_tailers.TryRemove(Json.Int(msg, "stream"), out var t)) t.Dispose();
+                        return;
+                    default:
+                        return;
+                }
+                reply["ok"] = true;
+            }
+            catch (Exception ex)
+            {
+                reply["ok"] = false;
+                reply["error"] = ex is InfoException or RemoteException ? ex.Message : ServiceOps.Describe(ex);
+                reply["info"] = ex is InfoException;
+            }
+            try
+            {
+                await _conn.SendAsync(reply, _cts.Token).ConfigureAwait(false);
+                // 응답(스트림 번호)이 먼저 가야 관리 PC가 로그 줄을 받을 수 있다
+                startAfterReply?.Start();
+            }
+            catch { }
+        }
+
+        private async Task StartStopAsync(ServiceEntry e, bool start, JsonObject reply)
+        {
+            string what = start ? "시작" : "중지";
+            string name = $"[원격 {_who}] [{(e.DisplayName.Length > 0 ? e.DisplayName : e.ServiceName)}]";
+            _s._log($"{name} {what} 요청", LogLevel.Info);
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                await Task.Run(() =>
+                {
+                    if (start) ServiceOps.Start(e.ServiceName, OpTimeout);
+                    else ServiceOps.Stop(e.ServiceName, OpTimeout);
+                }).ConfigureAwait(false);
+                reply["seconds"] = Math.Round(sw.Elapsed.TotalSeconds, 1);
+                _s._log($"{name} {what} 완료 ({sw.Elapsed.TotalSeconds:0.0}초)", LogLevel.Success);
+            }
+            catch (InfoException ie)
+            {
+                _s._log($"{name} {ie.Message}", LogLevel.Warning);
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _s._log($"{name} {what} 실패: {ServiceOps.Describe(ex)}", LogLevel.Error);
+                throw;
+            }
+            finally
+            {
+                _s._refresh();
+                try { await PushServicesAsync().ConfigureAwait(false); } catch { }
+            }
+        }
+
+        private LogTailer OpenLog(JsonObject msg, JsonObject reply)
+        {
+            var e = Find(Json.Str(msg, "service"));
+            if (string.IsNullOrWhiteSpace(e.LogPath)) throw new RemoteException("대상 PC에서 로그 경로가 지정되지 않았습니다.");
+            int stream = Interlocked.Increment(ref _nextStream);
+            var copy = new ServiceEntry
+            {
+                ServiceName = e.ServiceName, DisplayName = e.DisplayName, LogPath = e.LogPath, LogIsFolder = e.LogIsFolder,
+                LogEncoding = Json.Str(msg, "encoding"),
+            };
+            // 타이머 한 주기의 줄은 차례대로 보내야 하므로 보낼 때까지 기다린다
+            var tailer = new LogTailer(copy, (lines, level) => Send(new JsonObject
+            {
+                ["op"] = "log", ["stream"] = stream, ["level"] = (int)level,
+                ["lines"] = new JsonArray(lines.Select(l => (JsonNode?)l).ToArray()),
+            })) { SkipInitial = Json.Bool(msg, "newOnly") };
+            tailer.FileChanged += f => Send(new JsonObject { ["op"] = "logFile", ["stream"] = stream, ["path"] = f });
+            _tailers[stream] = tailer;
+            reply["stream"] = stream;
+            return tailer;
+        }
+
+        private void Send(JsonObject msg)
+        {
+            try { _conn.SendAsync(msg, _cts.Token).GetAwaiter().GetResult(); } catch { }
+        }
+
+        public void Dispose()
+        {
+            _cts.Cancel();
+            foreach (var t in _tailers.Values) t.Dispose();
+            _tailers.Clear();
+            _conn.Dispose();
+        }
+    }
+}
