@@ -15,6 +15,8 @@ public class RemoteLinkTests
     private readonly List<ServiceEntry> _services = new();
     private readonly List<string> _log = new();
     private int _refreshed;
+    private ScreenPolicy _screenPolicy = new(false, false, false);
+    private Func<string, bool, Task<bool>> _approve = (_, _) => Task.FromResult(false);
 
     private bool Logged(string part) { lock (_log) return _log.Any(l => l.Contains(part)); }
 
@@ -38,7 +40,7 @@ public class RemoteLinkTests
     private RemoteServer NewServer()
     {
         var server = new RemoteServer(() => _services.ToList(), (m, _) => { lock (_log) _log.Add(m); },
-            () => Interlocked.Increment(ref _refreshed), () => new ScreenPolicy(false, false, false), (_, _) => Task.FromResult(false));
+            () => Interlocked.Increment(ref _refreshed), () => _screenPolicy, (who, control) => _approve(who, control));
         var (hash, salt) = RemoteSecurity.HashPassword(Password);
         server.UpdatePassword(hash, salt);
         return server;
@@ -176,5 +178,43 @@ public class RemoteLinkTests
     {
         var ex = await Record.ExceptionAsync(() => RemoteClient.TestAsync(Target(RemoteMode.Tls, FreePort()), Password));
         Assert.Equal("연결이 거부되었습니다. (대상 PC의 원격 접속 허용, 통신 방식과 포트를 확인하세요)", RemoteClient.Friendly(ex!));
+    }
+
+    [Fact]
+    public async Task ScreenSharingFollowsPolicyAndApproval()
+    {
+        int port = FreePort();
+        using var server = StartServer(RemoteMode.Tls, port);
+        var changes = new List<IReadOnlyList<ScreenViewer>>();
+        server.ScreenViewersChanged += list => { lock (changes) changes.Add(list); };
+        using var client = new RemoteClient(Target(RemoteMode.Tls, port), null);
+        string? ended = null;
+        client.ScreenEnded += reason => ended = reason;
+        client.Start();
+        Wait.Until(() => client.State == RemoteState.Connected);
+
+        var notAllowed = await Assert.ThrowsAsync<RemoteException>(() => client.StartScreenAsync());
+        Assert.Equal("대상 PC에서 화면 보기를 허용하지 않았습니다.", notAllowed.Message);
+
+        _screenPolicy = new ScreenPolicy(true, true, true);
+        (string Who, bool Control)? asked = null;
+        _approve = (who, control) => { asked = (who, control); return Task.FromResult(false); };
+        var denied = await Assert.ThrowsAsync<RemoteException>(() => client.StartScreenAsync());
+        Assert.Equal("대상 PC의 사용자가 화면 공유를 거부했습니다.", denied.Message);
+        Assert.Equal((Environment.MachineName, true), asked);
+        Assert.Empty(changes);
+
+        _approve = (_, _) => Task.FromResult(true);
+        await client.StartScreenAsync();
+        var viewer = Assert.Single(changes.Last());
+        Assert.Equal((Environment.MachineName, true), (viewer.Who, viewer.Control));
+        client.StopScreen();
+        Wait.Until(() => { lock (changes) return changes.Last().Count == 0; });
+
+        await client.StartScreenAsync();
+        server.StopAllScreens();
+        Wait.Until(() => ended != null);
+        Assert.Equal("대상 PC에서 화면 공유를 끊었습니다.", ended);
+        Assert.Empty(changes.Last());
     }
 }

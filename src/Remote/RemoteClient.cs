@@ -14,6 +14,7 @@ public enum RemoteState { Connecting, Connected, AuthFailed, Disconnected }
 /// Active: 대상 PC에 접속하고, 연결이 끊기면 몇 초마다 다시 접속한다.
 /// Passive: 대상 PC가 접속 코드로 먼저 접속해 오면 PassiveHub 가 Offer 로 넘겨준다.
 /// hello 로 비밀번호를 보낸 뒤 대상이 보내는 서비스 목록을 받고, 요청(id)과 응답을 짝짓는다.
+/// 화면 공유: StartScreenAsync 뒤로 대상이 보내는 화면(JPEG)이 FrameReceived 로 온다.
 /// </summary>
 public sealed class RemoteClient : IDisposable
 {
@@ -29,6 +30,7 @@ public sealed class RemoteClient : IDisposable
     private JsonLineConnection? _offered;   // Passive: 마지막으로 넘겨받은 연결
     private int _nextId;
     private volatile bool _disposed;
+    private volatile bool _screenOn;
 
     public RemoteTarget Target { get; }
     public RemoteState State { get; private set; } = RemoteState.Connecting;
@@ -42,6 +44,10 @@ public sealed class RemoteClient : IDisposable
     public event Action<RemoteClient>? ServicesChanged;
     public event Action<RemoteClient, string>? HostnameDiscovered;
     public event Action<RemoteClient, string>? PeerAddressDiscovered;
+    /// <summary>대상 PC 화면 한 장 (JPEG)</summary>
+    public event Action<byte[]>? FrameReceived;
+    /// <summary>화면 공유가 끝났을 때 (사유)</summary>
+    public event Action<string>? ScreenEnded;
 
     /// <param name="password">null 이면 대상에 저장된 비밀번호(DPAPI)를 쓴다.</param>
     public RemoteClient(RemoteTarget target, string? password)
@@ -129,11 +135,12 @@ public sealed class RemoteClient : IDisposable
         }
         finally
         {
-            Interlocked.CompareExchange(ref _conn, null, conn);
+            bool current = Interlocked.CompareExchange(ref _conn, null, conn) == conn;
             conn.Dispose();
             foreach (var id in _pending.Keys)
                 if (_pending.TryRemove(id, out var p)) p.Reply.TrySetException(new IOException("연결이 끊겼습니다."));
             _logs.Clear();
+            if (current) EndScreen("연결이 끊겼습니다.");
         }
     }
 
@@ -188,6 +195,12 @@ public sealed class RemoteClient : IDisposable
             case "logFile":
                 if (_logs.TryGetValue(Json.Int(msg, "stream"), out var file))
                     file.FileChanged(Json.Str(msg, "path"));
+                break;
+            case "frame":
+                if (_screenOn) FrameReceived?.Invoke(Convert.FromBase64String(Json.Str(msg, "jpeg")));
+                break;
+            case "screenEnd":
+                EndScreen(Json.Str(msg, "reason"));
                 break;
         }
     }
@@ -248,6 +261,42 @@ public sealed class RemoteClient : IDisposable
         _logs.TryRemove(stream, out _);
         var conn = _conn;
         if (conn != null) _ = SendQuietlyAsync(conn, new JsonObject { ["op"] = "logClose", ["stream"] = stream });
+    }
+
+    /// <summary>대상 PC 화면 받기를 시작한다. 거부되면 RemoteException.</summary>
+    public async Task StartScreenAsync()
+    {
+        var r = await RequestAsync(new JsonObject { ["op"] = "screenStart" }, _ => _screenOn = true).ConfigureAwait(false);
+        AllowControl = Json.Bool(r, "control");
+    }
+
+    public void StopScreen()
+    {
+        if (!_screenOn) return;
+        _screenOn = false;
+        var conn = _conn;
+        if (conn != null) _ = SendQuietlyAsync(conn, new JsonObject { ["op"] = "screenStop" });
+    }
+
+    /// <summary>
+    /// 화면 제어 입력. kind = move / down / up / wheel / keydown / keyup, x·y = 화면 안의 비율(0~1),
+    /// button = 0 왼쪽 1 오른쪽 2 가운데, delta = 휠, key = 가상 키 코드. 대상 PC가 제어를 허용할 때만 적용된다.
+    /// </summary>
+    public void SendInput(string kind, double x = 0, double y = 0, int button = 0, int delta = 0, int key = 0)
+    {
+        var conn = _conn;
+        if (conn == null || !_screenOn) return;
+        _ = SendQuietlyAsync(conn, new JsonObject
+        {
+            ["op"] = "input", ["kind"] = kind, ["x"] = x, ["y"] = y, ["button"] = button, ["delta"] = delta, ["key"] = key,
+        });
+    }
+
+    private void EndScreen(string reason)
+    {
+        if (!_screenOn) return;
+        _screenOn = false;
+        ScreenEnded?.Invoke(reason);
     }
 
     private static async Task SendQuietlyAsync(JsonLineConnection conn, JsonObject msg)

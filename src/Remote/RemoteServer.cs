@@ -7,14 +7,15 @@ namespace LorreMex.Remote;
 
 /// <summary>
 /// 대상 PC 쪽(원격 접속 허용). 관리 PC가 접속해 오면(Active 수신) 또는 이 PC가 관리 PC에 먼저 접속해 두면
-/// (Passive 접속) 같은 세션을 돌린다: hello 의 비밀번호 확인, 서비스 목록 보내기, Start/Stop, 상세 정보, 원격 로그.
-/// 원격에서는 이 PC에 등록된 서비스만 다룬다.
+/// (Passive 접속) 같은 세션을 돌린다: hello 의 비밀번호 확인, 서비스 목록 보내기, Start/Stop, 상세 정보, 원격 로그,
+/// 화면 공유(정책과 사용자 승인에 따라). 원격에서는 이 PC에 등록된 서비스만 다룬다.
 /// </summary>
 public sealed class RemoteServer : IDisposable
 {
     private static readonly TimeSpan OpTimeout = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan StatusEvery = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan FrameEvery = TimeSpan.FromMilliseconds(250);
 
     private readonly Func<IReadOnlyList<ServiceEntry>> _services;
     private readonly Action<string, LogLevel> _log;
@@ -24,6 +25,11 @@ public sealed class RemoteServer : IDisposable
     private volatile string _hash = "", _salt = "";
     private RemoteListener? _listener;
     private CancellationTokenSource? _passive;
+    private readonly List<Session> _viewing = new();   // 화면을 보고 있는 세션
+    private int _nextViewer;
+
+    /// <summary>화면을 보는 관리 PC 목록이 바뀌었을 때 (현재 목록)</summary>
+    public event Action<IReadOnlyList<ScreenViewer>>? ScreenViewersChanged;
 
     public RemoteServer(Func<IReadOnlyList<ServiceEntry>> services, Action<string, LogLevel> log, Action refresh,
         Func<ScreenPolicy> policy, Func<string, bool, Task<bool>> approve)
@@ -132,6 +138,26 @@ public sealed class RemoteServer : IDisposable
         await session.RunAsync(ct).ConfigureAwait(false);
     }
 
+    /// <summary>이 PC에서 화면 공유를 모두 끊는다. 관리 PC에는 screenEnd 로 알린다.</summary>
+    public void StopAllScreens()
+    {
+        List<Session> all;
+        lock (_viewing) all = _viewing.ToList();
+        foreach (var session in all) session.StopScreen("대상 PC에서 화면 공유를 끊었습니다.");
+    }
+
+    private void ViewersChanged(Session session, bool viewing)
+    {
+        List<ScreenViewer> list;
+        lock (_viewing)
+        {
+            _viewing.Remove(session);
+            if (viewing) _viewing.Add(session);
+            list = _viewing.Select(v => v.Viewer!.Value).ToList();
+        }
+        ScreenViewersChanged?.Invoke(list);
+    }
+
     public void Dispose()
     {
         StopListener();
@@ -150,6 +176,10 @@ public sealed class RemoteServer : IDisposable
         private string _lastList = "";
         private string _who = "";
         private int _nextStream;
+        private CancellationTokenSource? _screen;
+
+        /// <summary>이 세션이 화면을 보고 있으면 그 뷰어.</summary>
+        public ScreenViewer? Viewer { get; private set; }
 
         public Session(RemoteServer s, JsonLineConnection conn, string peer)
         {
@@ -240,7 +270,7 @@ public sealed class RemoteServer : IDisposable
         {
             string op = Json.Str(msg, "op");
             var reply = new JsonObject { ["id"] = Json.Int(msg, "id") };
-            LogTailer? startAfterReply = null;
+            Action? afterReply = null;
             try
             {
                 switch (op)
@@ -254,8 +284,18 @@ public sealed class RemoteServer : IDisposable
                         reply["lines"] = new JsonArray(lines.Select(l => (JsonNode?)l).ToArray());
                         break;
                     case "logOpen":
-                        startAfterReply = OpenLog(msg, reply);
+                        afterReply = OpenLog(msg, reply).Start;
                         break;
+                    case "screenStart":
+                        afterReply = await StartScreenAsync(reply).ConfigureAwait(false);
+                        break;
+                    case "screenStop":
+                        StopScreen(null);
+                        return;
+                    case "input":
+                        // 제어가 허용된 뷰어의 입력만 적용한다
+                        if (Viewer is { Control: true }) ScreenShare.ApplyInput(msg);
+                        return;
                     case "logClose":
                         if (_tailers.TryRemove(Json.Int(msg, "stream"), out var t)) t.Dispose();
                         return;
@@ -273,8 +313,8 @@ public sealed class RemoteServer : IDisposable
             try
             {
                 await _conn.SendAsync(reply, _cts.Token).ConfigureAwait(false);
-                // 응답(스트림 번호)이 먼저 가야 관리 PC가 로그 줄을 받을 수 있다
-                startAfterReply?.Start();
+                // 응답(스트림 번호)이 먼저 가야 관리 PC가 로그 줄과 화면을 받을 수 있다
+                afterReply?.Invoke();
             }
             catch { }
         }
@@ -334,6 +374,60 @@ public sealed class RemoteServer : IDisposable
             return tailer;
         }
 
+        /// <summary>screenStart: 보기 허용, 필요하면 이 PC 사용자의 승인. 허용되면 응답 뒤에 화면을 보내기 시작한다.</summary>
+        private async Task<Action> StartScreenAsync(JsonObject reply)
+        {
+            var policy = _s._policy();
+            if (!policy.AllowView) throw new RemoteException("대상 PC에서 화면 보기를 허용하지 않았습니다.");
+            if (policy.RequireApproval && !await _s._approve(_who, policy.AllowControl).ConfigureAwait(false))
+                throw new RemoteException("대상 PC의 사용자가 화면 공유를 거부했습니다.");
+            StopScreen(null);
+            var cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            _screen = cts;
+            Viewer = new ScreenViewer(Interlocked.Increment(ref _s._nextViewer), _who, policy.AllowControl);
+            _s.ViewersChanged(this, true);
+            _s._log($"[원격 화면] {_who} {(policy.AllowControl ? "보기·제어" : "보기")} 시작", LogLevel.Notice);
+            reply["control"] = policy.AllowControl;
+            return () => _ = FramesAsync(cts.Token);
+        }
+
+        // 주 화면을 1초에 몇 번 보낸다. 잠금 화면 등으로 캡처가 안 되는 동안은 건너뛴다
+        private async Task FramesAsync(CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                try
+                {
+                    var (jpeg, width, height) = ScreenShare.Capture();
+                    await _conn.SendAsync(new JsonObject
+                    {
+                        ["op"] = "frame", ["jpeg"] = Convert.ToBase64String(jpeg), ["width"] = width, ["height"] = height,
+                    }, ct).ConfigureAwait(false);
+                }
+                catch when (!ct.IsCancellationRequested && !_conn.IsDisposed) { }
+                catch { return; }
+                try { await Task.Delay(FrameEvery, ct).ConfigureAwait(false); }
+                catch { return; }
+            }
+        }
+
+        /// <summary>화면 보내기를 멈춘다. reason 이 있으면 관리 PC에 screenEnd 로 알린다.</summary>
+        public void StopScreen(string? reason)
+        {
+            var cts = Interlocked.Exchange(ref _screen, null);
+            if (cts == null) return;
+            cts.Cancel();
+            _s.ViewersChanged(this, false);
+            Viewer = null;
+            _s._log($"[원격 화면] {_who} 끝", LogLevel.Info);
+            if (reason != null) _ = SendQuietlyAsync(new JsonObject { ["op"] = "screenEnd", ["reason"] = reason });
+        }
+
+        private async Task SendQuietlyAsync(JsonObject msg)
+        {
+            try { await _conn.SendAsync(msg).ConfigureAwait(false); } catch { }
+        }
+
         private void Send(JsonObject msg)
         {
             try { _conn.SendAsync(msg, _cts.Token).GetAwaiter().GetResult(); } catch { }
@@ -341,6 +435,7 @@ public sealed class RemoteServer : IDisposable
 
         public void Dispose()
         {
+            StopScreen(null);
             _cts.Cancel();
             foreach (var t in _tailers.Values) t.Dispose();
             _tailers.Clear();
