@@ -18,11 +18,9 @@ public sealed class RemoteViewerWindow : Window
     private readonly Image _image;
     private readonly TextBlock _status;
 
-    public string Id { get; }
-
+    /// <param name="id">대상 그룹의 Id (메인 창이 열린 뷰어를 찾는 열쇠)</param>
     public RemoteViewerWindow(string id, RemoteClient client, string title)
     {
-        Id = id;
         _client = client;
         Title = "원격관리 - " + title + AppInstance.TitleTag;
         Width = 1280;

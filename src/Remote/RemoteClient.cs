@@ -11,7 +11,7 @@ public enum RemoteState { Connecting, Connected, AuthFailed, Disconnected }
 
 /// <summary>
 /// 관리 PC 쪽의 대상 PC 연결 하나.
-/// Active: 대상 PC에 접속하고, 연결이 끊기면 몇 초마다 다시 접속한다.
+/// Active: 대상 PC에 접속하고, 연결이 끊기거나 실패하면 해제될 때까지 몇 초마다 다시 접속한다.
 /// Passive: 대상 PC가 접속 코드로 먼저 접속해 오면 PassiveHub 가 Offer 로 넘겨준다.
 /// hello 로 비밀번호를 보낸 뒤 대상이 보내는 서비스 목록을 받고, 요청(id)과 응답을 짝짓는다.
 /// 화면 공유: StartScreenAsync 뒤로 대상이 보내는 화면(JPEG)이 FrameReceived 로 온다.
@@ -79,13 +79,7 @@ public sealed class RemoteClient : IDisposable
             }
             catch (Exception ex) when (!_disposed)
             {
-                if (ex is RemoteAuthException)
-                {
-                    // 비밀번호가 틀리면 다시 걸어도 같다: 설정이 바뀌어 새로 만들어질 때까지 멈춘다
-                    SetState(RemoteState.AuthFailed, ex.Message);
-                    return;
-                }
-                SetState(RemoteState.Disconnected, Friendly(ex));
+                SetState(ex is RemoteAuthException ? RemoteState.AuthFailed : RemoteState.Disconnected, Friendly(ex));
             }
             catch { return; }
             try { await Task.Delay(RetryDelay, _cts.Token).ConfigureAwait(false); }

@@ -215,7 +215,14 @@ public sealed class RemoteServer : IDisposable
             {
                 _ = PushLoopAsync();
                 while (await _conn.ReadAsync(_cts.Token).ConfigureAwait(false) is { } msg)
-                    _ = Task.Run(() => HandleAsync(msg));
+                {
+                    // 입력은 순서가 중요하므로 받은 차례대로 바로 적용한다. 제어가 허용된 뷰어의 입력만.
+                    if (Json.Str(msg, "op") == "input")
+                    {
+                        if (Viewer is { Control: true }) try { ScreenShare.ApplyInput(msg); } catch { }
+                    }
+                    else _ = Task.Run(() => HandleAsync(msg));
+                }
             }
             catch { }   // 연결이 끊기면 세션이 끝난다
             finally
@@ -291,10 +298,6 @@ public sealed class RemoteServer : IDisposable
                         break;
                     case "screenStop":
                         StopScreen(null);
-                        return;
-                    case "input":
-                        // 제어가 허용된 뷰어의 입력만 적용한다
-                        if (Viewer is { Control: true }) ScreenShare.ApplyInput(msg);
                         return;
                     case "logClose":
                         if (_tailers.TryRemove(Json.Int(msg, "stream"), out var t)) t.Dispose();
