@@ -12,6 +12,7 @@ namespace LorreMex.Tests;
 public class RemoteLinkTests
 {
     private const string Password = "secret-pw";
+    private static readonly (string Hash, string Salt) Stored = RemoteSecurity.HashPassword(Password);
     private readonly List<ServiceEntry> _services = new();
     private readonly List<string> _log = new();
     private int _refreshed;
@@ -41,16 +42,14 @@ public class RemoteLinkTests
     {
         var server = new RemoteServer(() => _services.ToList(), (m, _) => { lock (_log) _log.Add(m); },
             () => Interlocked.Increment(ref _refreshed), () => _screenPolicy, (who, control) => _approve(who, control));
-        var (hash, salt) = RemoteSecurity.HashPassword(Password);
-        server.UpdatePassword(hash, salt);
+        server.UpdatePassword(Stored.Hash, Stored.Salt);
         return server;
     }
 
     private RemoteServer StartServer(RemoteMode mode, int port)
     {
         var server = NewServer();
-        var (hash, salt) = RemoteSecurity.HashPassword(Password);
-        server.Start(mode, port, hash, salt);
+        server.Start(mode, port, Stored.Hash, Stored.Salt);
         Assert.True(server.IsRunning);
         return server;
     }
