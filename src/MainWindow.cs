@@ -872,7 +872,8 @@ public sealed class MainWindow : Window
         // Ids with no new group simply do not reopen.
         foreach (var id in openIds) CloseHostTab(id, save: false);
         foreach (var id in openIds) OpenHostTab(id, select: false);
-        SaveOpenTabs();
+        // With no tab open (as at startup, before RestoreHostTabs) the saved list is left alone.
+        if (openIds.Count > 0) SaveOpenTabs();
         _logWindows.ChoicesChanged();
         UpdateCounts();
     }

@@ -463,8 +463,9 @@ public sealed class SettingsWindow : Window
         var t = item.T;
         var newDir = FormIsPassive ? ConnectDirection.Passive : ConnectDirection.Active;
         // The hostname is cleared when the direction or the active address changes, so an old
-        // alias is not kept for a different PC. A hostname typed in the form is then applied by
-        // the line below.
+        // alias is not kept for a different PC. A hostname typed in the form that differs from the
+        // old one is then applied by the line below.
+        var oldHostname = t.Hostname;
         if (newDir != t.Direction || (newDir == ConnectDirection.Active && !string.Equals(t.Address, addr, StringComparison.OrdinalIgnoreCase)))
             t.Hostname = "";                              // 대상이 바뀌면 별칭은 새로 받는다
         t.Direction = newDir;
@@ -478,7 +479,7 @@ public sealed class SettingsWindow : Window
             t.Mode = mode;
             t.Port = port;
         }
-        if (_hostname.Text.Trim().Length > 0 && t.Hostname.Length == 0) t.Hostname = _hostname.Text.Trim();
+        if (_hostname.Text.Trim().Length > 0 && _hostname.Text.Trim() != oldHostname) t.Hostname = _hostname.Text.Trim();
         // An empty password box keeps the stored protected password.
         if (_pwdTarget.Password.Length > 0) t.ProtectedPassword = RemoteSecurity.Protect(_pwdTarget.Password);
         // TargetItem wraps the same RemoteTarget that was edited in place, so the list row has to
