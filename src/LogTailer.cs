@@ -392,10 +392,9 @@ public sealed class LogTailer : ILogSource, IDisposable
         try
         {
             var strict = Encoding.GetEncoding(949, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
-            int usable = count;
-            // A lead byte cut off at the end of the buffer would make the strict check fail.
-            if (usable > 0 && buf[usable - 1] >= 0x80) usable--;   // 끝에서 잘렸을 수 있는 바이트는 빼고 검사한다
-            strict.GetCharCount(buf, 0, usable);
+            // A lead byte cut off at the end of the buffer is held by the decoder (flush: false),
+            // so only it is left out of the strict check, not the trail byte of a whole character.
+            strict.GetDecoder().GetCharCount(buf, 0, count, flush: false);   // 끝에서 잘린 바이트는 빼고 검사한다
             return Encoding.GetEncoding(949);
         }
         catch { }

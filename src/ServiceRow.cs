@@ -104,7 +104,7 @@ public sealed class ServiceRow : ObservableObject
     /// 표시 이름과 서비스명이 다르면 "(서비스명)", 같으면 "" — 빈 괄호를 그리지 않는다.
     /// </summary>
     public string ServiceNameText
-        => string.Equals(Entry.DisplayName, Entry.ServiceName, StringComparison.OrdinalIgnoreCase)
+        => string.Equals(DisplayName, Entry.ServiceName, StringComparison.OrdinalIgnoreCase)
             ? "" : $"({Entry.ServiceName})";
 
     /// <summary>이 서비스의 원격 주소. (로컬이면 "")</summary>
