@@ -87,7 +87,7 @@ public sealed class MainWindow : Window
         // 내 PC 그룹
         _local = new HostGroup
         {
-            Id = "local",
+            Id = HostGroup.LocalId,
             Title = "내 PC (" + Environment.MachineName + ")",
             EmptyText = "[추가] 버튼을 눌러 관리할 서비스를 등록하세요.",
         };
@@ -898,7 +898,7 @@ public sealed class MainWindow : Window
             int port = s.PassiveListenPort;
             _ = Task.Run(() =>
             {
-                var (ok, m) = FirewallManager.Apply("LorreMex Passive", allow, port);
+                var (ok, m) = FirewallManager.Apply(FirewallManager.PassiveRule, allow, port);
                 // At startup only failures are logged, so the rule is silently re-applied on each
                 // launch.
                 if (!startup || !ok) Log(m, ok ? LogLevel.Info : LogLevel.Warning);
@@ -1045,7 +1045,7 @@ public sealed class MainWindow : Window
                 int port = s.RemoteServerPort;
                 _ = Task.Run(() =>
                 {
-                    var (ok, m) = FirewallManager.Apply("LorreMex Remote", allow, port);
+                    var (ok, m) = FirewallManager.Apply(FirewallManager.ActiveRule, allow, port);
                     if (!startup || !ok) Log(m, ok ? LogLevel.Info : LogLevel.Warning);
                 });
             }
