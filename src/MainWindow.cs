@@ -987,7 +987,7 @@ public sealed class MainWindow : Window
             {
                 // The status is captured before the update, so a change made on the target can be
                 // logged. Null means it was unknown.
-                var before = row.StatusKnown ? row.Status : (ServiceControllerStatus?)null;
+                var before = row.StatusKnown ? row.Status : null;
                 bool known = row.StatusKnown;
                 bool hadLog = row.HasLog;
                 row.UpdateFromRemote(info);

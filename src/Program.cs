@@ -28,10 +28,9 @@ namespace LorreMex
             // suffix.
             AppInstance.Parse(args);
 
-            bool createdNew;
             // Holding the mutex for the whole of Main marks this process as the single running
             // instance; the using keeps it owned until exit.
-            using var mutex = new Mutex(true, MutexName, out createdNew);
+            using var mutex = new Mutex(true, MutexName, out bool createdNew);
             if (!createdNew)
             {
                 // 기존 인스턴스에 창 표시 요청 후 종료한다.

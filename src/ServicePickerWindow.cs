@@ -107,7 +107,7 @@ public sealed partial class ServicePickerWindow : Window
         _grid.ItemsSource = _view;
         // The grid shows no sort arrow for a view sorted in code, so the "이름" column is marked to
         // match the DisplayName sort.
-        foreach (var c in _grid.Columns.Cast<DataGridColumn>())
+        foreach (var c in _grid.Columns)
             if ((string?)c.Header == "이름")
                 c.SortDirection = ListSortDirection.Ascending;
 

@@ -108,7 +108,7 @@ public sealed class ServiceRow : ObservableObject
             ? "" : $"({Entry.ServiceName})";
 
     /// <summary>이 서비스의 원격 주소. (로컬이면 "")</summary>
-    public string HostPrefix => IsRemote ? $"{Host!.Prefix}" : "";
+    public string HostPrefix => IsRemote ? Host!.Prefix : "";
     /// <summary>로컬이면 숨기고, 원격이면 표시.</summary>
     public Visibility HostPrefixVisibility => IsRemote ? Visibility.Visible : Visibility.Collapsed;
 

@@ -103,7 +103,7 @@ public sealed class PassiveHub : IDisposable
             }
             // Over SSH the peer string is only "SSH", so the announced hostname names the caller
             // instead.
-            string who = peer == "SSH" ? host : $"{peer}";
+            string who = peer == "SSH" ? host : peer;
             // Offer returning false means the client did not take the connection, so it is closed
             // here.
             if (!client.Offer(conn, who)) conn.Dispose();

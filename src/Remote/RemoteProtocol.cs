@@ -14,14 +14,14 @@ public static class Json
     public static int Int(JsonObject? o, string key, int def = 0)
     {
         // A missing key or a value that is not an int returns def.
-        try { return (int?)o?[key]?.GetValue<int>() ?? def; }
+        try { return o?[key]?.GetValue<int>() ?? def; }
         catch { return def; }
     }
 
     public static bool Bool(JsonObject? o, string key)
     {
         // A missing key or a value that is not a boolean counts as false.
-        try { return (bool?)o?[key]?.GetValue<bool>() == true; }
+        try { return o?[key]?.GetValue<bool>() == true; }
         catch { return false; }
     }
 }
