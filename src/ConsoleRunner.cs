@@ -66,10 +66,10 @@ public static class ConsoleRunner
         // The strict UTF-8 decoder throws on invalid bytes, which lets the code fall through to
         // the console code page. Empty input returns "" before any decoding.
         try { return new UTF8Encoding(false, true).GetString(bytes); } catch { }
-        try { return System.Text.Encoding.GetEncoding((int)GetOEMCP()).GetString(bytes); } catch { }
-        try { return System.Text.Encoding.GetEncoding(949).GetString(bytes); } catch { }
+        try { return Encoding.GetEncoding((int)GetOEMCP()).GetString(bytes); } catch { }
+        try { return Encoding.GetEncoding(949).GetString(bytes); } catch { }
         // Lenient UTF-8 is the last resort and replaces bad bytes instead of throwing.
-        return System.Text.Encoding.UTF8.GetString(bytes);
+        return Encoding.UTF8.GetString(bytes);
     }
 
 }

@@ -191,7 +191,7 @@ public partial class LogPanel : ContentControl
     /// <summary>체크된 줄을 클립보드에 복사한다.</summary>
     public void CopyChecked()
     {
-        System.Collections.Generic.List<LogLine> lines = _lines.Where(l => !l.IsFiller && l.IsChecked).ToList();
+        var lines = _lines.Where(l => !l.IsFiller && l.IsChecked).ToList();
         if (lines.Count == 0)
         {
             ShowInfo("복사할 줄을 체크하세요.");
@@ -203,7 +203,7 @@ public partial class LogPanel : ContentControl
     /// <summary>주어진 줄들을 클립보드에 복사한다. 클립보드가 잠겨 있으면 몇 번 다시 시도한다.</summary>
     private void CopyLines(IList<LogLine> lines)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (LogLine l in lines)
         {
             sb.AppendLine(l.CopyText);
@@ -222,7 +222,7 @@ public partial class LogPanel : ContentControl
             }
             catch
             {
-                System.Threading.Thread.Sleep(60);
+                Thread.Sleep(60);
             }
         }
         ShowInfo("클립보드를 사용할 수 없습니다. 잠시 후 다시 시도하세요.");
@@ -353,7 +353,7 @@ public class LogLine : ObservableObject
     public Visibility FillerVisibility => IsFiller ? Visibility.Visible : Visibility.Collapsed;
     public Visibility LineVisibility => IsFiller ? Visibility.Collapsed : Visibility.Visible;
 
-    public System.Windows.Media.Brush Foreground => Level switch
+    public Brush Foreground => Level switch
     {
         LogLevel.Success => Brushes2.Running,
         LogLevel.Warning => Brushes2.Pending,

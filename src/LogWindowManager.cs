@@ -142,7 +142,7 @@ namespace LorreMex
             {
                 Title = title + AppInstance.TitleTag,
                 Content = content, Width = w, Height = h,
-                FontFamily = new System.Windows.Media.FontFamily("Malgun Gothic"), FontSize = 13,
+                FontFamily = new FontFamily("Malgun Gothic"), FontSize = 13,
                 Background = Brushes2.Make("#FAFAFA"), WindowStartupLocation = WindowStartupLocation.CenterScreen,
             };
             AppIcon.Apply(win);
@@ -219,7 +219,7 @@ namespace LorreMex
             {
                 Content = "✕", MinWidth = 0, MinHeight = 0, Padding = new Thickness(4, 0, 4, 0),
                 Margin = new Thickness(8, 0, 0, 0), FontSize = 10, BorderThickness = new Thickness(0),
-                Background = System.Windows.Media.Brushes.Transparent, ToolTip = "탭 닫기",
+                Background = Brushes.Transparent, ToolTip = "탭 닫기",
             };
             x.Click += (_, _) => onClose();
             p.Children.Add(x);
@@ -294,7 +294,7 @@ namespace LorreMex
                 _placeholder = new TextBlock
                 {
                     Text = "위에서 서비스를 선택하거나, 초기화면에서 Log 버튼을 누르세요.",
-                    Foreground = System.Windows.Media.Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+                    Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 };
                 _host = new ContentControl { Content = _placeholder };
                 Children.Add(_host);

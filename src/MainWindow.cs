@@ -645,7 +645,7 @@ public sealed class MainWindow : Window
         // Walks up the visual tree from the clicked element to the element whose DataContext is
         // the row.
         while (fe != null && fe.DataContext is not ServiceRow)
-            fe = System.Windows.Media.VisualTreeHelper.GetParent(fe) as FrameworkElement;
+            fe = VisualTreeHelper.GetParent(fe) as FrameworkElement;
         if (fe?.DataContext is not ServiceRow row) return;
         if (row.IsRemote)
         {

@@ -92,13 +92,13 @@ public sealed partial class ServicePickerWindow : Window
         Loaded += async (_, _) => await LoadAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         _loading.Visibility = Visibility.Visible;
         var registered = _registered;
         // The set is copied to a local before the background call, so the worker never reads the
         // window's field.
-        var list = await System.Threading.Tasks.Task.Run(() => ServiceInfo.LoadAll(registered));
+        var list = await Task.Run(() => ServiceInfo.LoadAll(registered));
 
         _all = list;
         _view = CollectionViewSource.GetDefaultView(_all);

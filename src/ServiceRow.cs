@@ -56,7 +56,7 @@ public sealed class HostGroup : ObservableObject
     public bool IsLocal => Id == LocalId;
 
     /// <summary>원격 그룹에서만 보이는 머리표 버튼의 표시 여부.</summary>
-    public System.Windows.Visibility RemoteButtonVisibility => IsLocal ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility RemoteButtonVisibility => IsLocal ? Visibility.Collapsed : Visibility.Visible;
 
     public ObservableCollection<ServiceRow> Rows { get; } = new();
     /// <summary>머리표의 색. 로컬·원격 등.</summary>

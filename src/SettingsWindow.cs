@@ -136,10 +136,10 @@ public sealed class SettingsWindow : Window
         _pwTargetState = XamlLoader.Find<TextBlock>(page, "txtPwTarget");
         _test = XamlLoader.Find<TextBlock>(page, "txtTest");
         _lblAddr = XamlLoader.Find<TextBlock>(page, "lblAddr");
-        _lblMode = XamlLoader.Find<System.Windows.FrameworkElement>(page, "lblMode");
-        _lblPort = XamlLoader.Find<System.Windows.FrameworkElement>(page, "lblPort");
-        _lblCode = XamlLoader.Find<System.Windows.FrameworkElement>(page, "lblCode");
-        _pnlCode = XamlLoader.Find<System.Windows.FrameworkElement>(page, "pnlCode");
+        _lblMode = XamlLoader.Find<FrameworkElement>(page, "lblMode");
+        _lblPort = XamlLoader.Find<FrameworkElement>(page, "lblPort");
+        _lblCode = XamlLoader.Find<FrameworkElement>(page, "lblCode");
+        _pnlCode = XamlLoader.Find<FrameworkElement>(page, "pnlCode");
         _btnTest = XamlLoader.Find<Button>(page, "btnTest");
 
         _manage.IsChecked = current.RemoteManageEnabled;
@@ -499,7 +499,7 @@ public sealed class SettingsWindow : Window
         ShowTest("삭제했습니다. [확인]을 누르면 저장됩니다.", true);
     }
 
-    private async System.Threading.Tasks.Task TestTarget()
+    private async Task TestTarget()
     {
         var err = ReadForm(out var addr, out var mode, out var port);
         if (err != null) { ShowTest(err, false); return; }
