@@ -383,7 +383,7 @@ public sealed class SettingsWindow : Window
     private void ShowTarget(TargetItem? item)
     {
         if (item == null) return;
-        var t = item.T;
+        var t = item.Target;
         _direction.SelectedIndex = (int)t.Direction;
         // Passive 대상은 지난번에 접속해 온 주소를 보여 준다
         _addr.Text = t.Direction == ConnectDirection.Passive ? t.LastAddress : t.Address;
@@ -425,12 +425,12 @@ public sealed class SettingsWindow : Window
         if (err == null && _pwdTarget.Password.Length == 0) err = "비밀번호를 입력하세요.";
         // Duplicate check for active targets is by address (ignoring case) plus port. The same IP
         // with a different port is allowed.
-        if (err == null && !FormIsPassive && _items.Any(i => i.T.Direction == ConnectDirection.Active
-            && string.Equals(i.T.Address, addr, StringComparison.OrdinalIgnoreCase) && i.T.Port == port))
+        if (err == null && !FormIsPassive && _items.Any(i => i.Target.Direction == ConnectDirection.Active
+            && string.Equals(i.Target.Address, addr, StringComparison.OrdinalIgnoreCase) && i.Target.Port == port))
             err = "같은 IP와 포트가 이미 등록되어 있습니다.";
         // Access codes must be unique across all targets, ignoring case. Active targets store "",
         // which never matches a code of length 4 or more.
-        if (err == null && FormIsPassive && _items.Any(i => string.Equals(i.T.AccessCode, _code.Text.Trim(), StringComparison.OrdinalIgnoreCase)))
+        if (err == null && FormIsPassive && _items.Any(i => string.Equals(i.Target.AccessCode, _code.Text.Trim(), StringComparison.OrdinalIgnoreCase)))
             err = "같은 접속 코드가 이미 있습니다. [새 코드]를 누르세요.";
         if (err != null) { ShowTest(err, false); return; }
 
@@ -460,7 +460,7 @@ public sealed class SettingsWindow : Window
         var err = ReadForm(out var addr, out var mode, out var port);
         if (err != null) { ShowTest(err, false); return; }
 
-        var t = item.T;
+        var t = item.Target;
         var newDir = FormIsPassive ? ConnectDirection.Passive : ConnectDirection.Active;
         // The hostname is cleared when the direction or the active address changes, so an old
         // alias is not kept for a different PC. A hostname typed in the form that differs from the
@@ -507,7 +507,7 @@ public sealed class SettingsWindow : Window
         // When no password is typed, the stored one for the selected item is used. This is the
         // selected item, not necessarily the one matching the address being tested.
         if (pwd.Length == 0 && _targets.SelectedItem is TargetItem it)
-            pwd = RemoteSecurity.Unprotect(it.T.ProtectedPassword);
+            pwd = RemoteSecurity.Unprotect(it.Target.ProtectedPassword);
         if (pwd.Length == 0) { ShowTest("비밀번호를 입력하세요.", false); return; }
 
         _btnTest.IsEnabled = false;
@@ -518,8 +518,8 @@ public sealed class SettingsWindow : Window
             _hostname.Text = host;                    // 이 별칭이 저장될 때 대상에 함께 들어간다
             // The hostname is copied only when the selected item's address matches the tested one,
             // so testing an edited address does not rename the old entry.
-            if (_targets.SelectedItem is TargetItem cur && string.Equals(cur.T.Address, addr, StringComparison.OrdinalIgnoreCase))
-            { cur.T.Hostname = host; cur.Changed(); }
+            if (_targets.SelectedItem is TargetItem cur && string.Equals(cur.Target.Address, addr, StringComparison.OrdinalIgnoreCase))
+            { cur.Target.Hostname = host; cur.Changed(); }
             ShowTest("연결 성공: " + host, true);
         }
         catch (Exception ex)
@@ -599,7 +599,7 @@ public sealed class SettingsWindow : Window
         _s.PassiveListenMode = (RemoteMode)Math.Max(0, _passiveMode.SelectedIndex);
         _s.PassiveListenSshPort = _passiveSshPort;
         _s.PassiveListenTcpPort = _passiveTcpPort;
-        _s.Targets = _items.Select(i => i.T.Clone()).ToList();
+        _s.Targets = _items.Select(i => i.Target.Clone()).ToList();
         // Setting DialogResult closes a dialog shown with ShowDialog and returns true to the
         // caller. Cancel and Esc close without it.
         DialogResult = true;
@@ -616,12 +616,12 @@ public sealed class SettingsWindow : Window
 
     private sealed class TargetItem : ObservableObject
     {
-        public RemoteTarget T { get; }
-        public TargetItem(RemoteTarget t) { T = t; }
-        public string Label => T.Label;
-        public string ModeText => T.Direction == ConnectDirection.Passive
-            ? "Passive · 코드 " + T.AccessCode
-            : "Active · " + (T.Mode == RemoteMode.Ssh ? "SSH" : "지정 포트") + " " + T.Port;
+        public RemoteTarget Target { get; }
+        public TargetItem(RemoteTarget t) { Target = t; }
+        public string Label => Target.Label;
+        public string ModeText => Target.Direction == ConnectDirection.Passive
+            ? "Passive · 코드 " + Target.AccessCode
+            : "Active · " + (Target.Mode == RemoteMode.Ssh ? "SSH" : "지정 포트") + " " + Target.Port;
         public void Changed() { OnPropertyChanged(nameof(Label)); OnPropertyChanged(nameof(ModeText)); }
     }
 }
