@@ -6,7 +6,7 @@ using DrawingIcon = System.Drawing.Icon;
 
 namespace LorreMex
 {
-    /// EXE에 포함된 아이콘(.csproj ApplicationIcon)을 WPF 워시도우 아이콘으로 사용한다.
+    /// EXE에 포함된 아이콘(.csproj ApplicationIcon)을 WPF 윈도우 아이콘으로 사용한다.
     public static class AppIcon
     {
         /// <summary>

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.DevTunnels.Ssh.Tcp;
 
 namespace LorreMex
 {

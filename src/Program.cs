@@ -68,7 +68,7 @@ namespace LorreMex
             var settings = SettingsStore.Load();
 
             // --tray : 창을 띄우지 않고 트레이에서 시작
-            bool startHidden = System.Linq.Enumerable.Any(args,
+            bool startHidden = args.Any(
                 a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
 
             var main = new MainWindow(settings);
